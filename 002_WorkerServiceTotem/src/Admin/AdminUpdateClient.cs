@@ -64,18 +64,18 @@ public sealed class AdminUpdateClient : BackgroundService
         _liveNet = liveNet;
         _gate = gate;
         _orchestrator = new UpdateOrchestrator(
-            agentApiKey: _opt.ApiKey ?? "",
+            apiKey: _opt.ApiKey ?? "",
             workDir: _opt.ResolvedWorkDir,
             log: _log,
             getCurrentVersion: AgentInfo.GetAgentVersion,
             reportProgress: ReportProgressAsync,
             reportCompleted: ReportCompletedAsync,
             activity: activity,
-            adminBaseUrls: new[] { _opt.ResolvedAdminBaseUrl },
+            msiFallbackBases: new[] { _opt.ResolvedAdminBaseUrl },
             pinPad: pinPad,
-            baseUrl: _opt.ResolvedBaseUrl,
+            centreBaseUrl: _opt.ResolvedBaseUrl,
             getMac: () => _sysInfo.Mac,
-            updateFreeWindowCapMinutes: _opt.UpdateFreeWindowMaxMinutes,
+            freeWindowMaxMinutes: _opt.UpdateFreeWindowMaxMinutes,
             deviceKey: deviceKey);
 
         // PushAsync del LiveNetMonitor: cada muestra se empuja al Admin por este mismo hub

@@ -3,6 +3,7 @@ using System.IO.Ports;
 using System.Management;
 using System.Net.Http;
 using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;

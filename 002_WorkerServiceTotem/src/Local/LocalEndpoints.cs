@@ -154,8 +154,8 @@ public static class LocalEndpoints
         var error = WorkerServiceTotem.Api.AgentEndpoints.ValidarCodigoLocal(req?.Codigo, opt.ResolvedWorkDir);
         if (error is { } denegado)
         {
-            log.LogWarning("Cambio a modo {Modo} rechazado ({Motivo}).", destino, denegado.Motivo);
-            return Error(denegado.Status, denegado.Motivo, denegado.Mensaje);
+            log.LogWarning("Cambio a modo {Modo} rechazado ({Motivo}).", destino, denegado.error);
+            return Error(denegado.status, denegado.error, denegado.message);
         }
 
         bool local = destino == "local";

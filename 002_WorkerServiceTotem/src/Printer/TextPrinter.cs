@@ -37,7 +37,7 @@ namespace WorkerServiceTotem.Printer
         /// Tope desde el inicio del trabajo para que un reintento previo al contenido siga dentro de la espera del Centre.
         private const int PreContentRetryDeadlineMs = CentrePrintWaitMs - ContentAndTransportReserveMs;
 
-        public TextPrinter(Action<string> log = null) : this(null, null, log) { }
+        public TextPrinter(Action<string> log = null) : this((int?)null, null, log) { }
 
         public TextPrinter(int? requestedComPort, int? requestedBaudRate, Action<string> log = null)
             : this(new PrinterTarget(false, requestedComPort, requestedBaudRate, null), log) { }

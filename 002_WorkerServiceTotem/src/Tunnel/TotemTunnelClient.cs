@@ -854,13 +854,13 @@ public sealed class TotemTunnelClient : BackgroundService
                 {
                     using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
                     await conn.InvokeAsync("ReportNetOutage", agoSec, durSec, item.Kind, cts.Token);
-                    _outages.Complete(item, reported: true, ok: true);
+                    _outages.Complete(item, ok: true, countAttempt: true);
                     _log.LogDebug("Tunnel: corte reportado kind={Kind} dur={Dur}s hace={Ago}s.",
                         item.Kind, durSec, agoSec);
                 }
                 catch (Exception ex)
                 {
-                    _outages.Complete(item, reported: false, ok: true);
+                    _outages.Complete(item, ok: false, countAttempt: true);
                     // On failure the current item is completed as not reported and the rest are
                     // returned to the tracker unsent, preserving their order for the next flush.
                     for (var j = i + 1; j < ready.Count; j++) _outages.Complete(ready[j], false, false); // no enviados: vuelven a la cola
