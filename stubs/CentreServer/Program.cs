@@ -88,6 +88,18 @@ app.MapPost("/api/v1/agent/local-sales", async (HttpContext ctx) =>
     return Results.Json(new { ok = true, duplicado, idSales = state.Sales.Keys.ToList().IndexOf(buyOrder) + 1 });
 });
 
+// Prueba de velocidad: bytes generados al vuelo (no se guardan).
+app.MapGet("/api/v1/agent/speedtest", async (HttpContext ctx, long? bytes) =>
+{
+    long total = Math.Clamp(bytes ?? 1_048_576, 1, 256L * 1024 * 1024);
+    ctx.Response.ContentType = "application/octet-stream";
+    ctx.Response.ContentLength = total;
+    var buf = new byte[81920];
+    Random.Shared.NextBytes(buf);
+    for (long sent = 0; sent < total; sent += buf.Length)
+        await ctx.Response.Body.WriteAsync(buf.AsMemory(0, (int)Math.Min(buf.Length, total - sent)));
+});
+
 // Copia local: manifiesto armado desde la carpeta que se le dio, y los archivos mismos.
 app.MapGet("/api/v1/agent/local-copy/manifest", (HttpContext ctx) =>
 {
