@@ -161,7 +161,7 @@ namespace WorkerServiceTotem.Printer
 
             try
             {
-                bool success = sCommPort.SendCommand("", ref sMessage_);
+                bool success = sCommPort.SendCommand("\x10\x04\x01", ref sMessage_);
                 Write_log("GetPrinterStatus", "Printer Response: " + success.ToString() + ". Message: " + sMessage_);
                 if (!success)
                 {
@@ -193,7 +193,7 @@ namespace WorkerServiceTotem.Printer
                         {
                             try
                             {
-                                sCommPort.SendCommand("", ref sMessage_);
+                                sCommPort.SendCommand("\x10\x04\x02", ref sMessage_);
                             }
                             catch (Exception exSend0x20)
                             {
@@ -224,7 +224,7 @@ namespace WorkerServiceTotem.Printer
                         Write_log("GetPrinterStatus", "Asking paper status.");
                         try
                         {
-                            sCommPort.SendCommand("", ref sMessage_);
+                            sCommPort.SendCommand("\x10\x04\x04", ref sMessage_);
                         }
                         catch (Exception exSend0x04)
                         {
