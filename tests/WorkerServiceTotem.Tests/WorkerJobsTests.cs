@@ -1,0 +1,84 @@
+using System.Text;
+using Xunit;
+
+namespace WorkerServiceTotem.Tests;
+
+[Collection("worker")]
+public class WorkerJobsTests(WorkerHost w)
+{
+    [Fact]
+    public void Identity_alive_and_version_answer_with_this_machines_values()
+    {
+        var ident = w.Get("/identity")["identity"]!;
+        var alive = w.Get("/alive");
+        Assert.Equal(File.ReadAllText(Path.Combine(w.WorkDir, "device.id")).Trim(), alive["deviceId"]!.ToString());
+        Assert.Equal(alive["mac"]!.ToString(), ident["mac"]!.ToString());
+        Assert.Equal(Environment.MachineName, ident["machineName"]!.ToString());
+        Assert.False(string.IsNullOrEmpty(w.Get("/version")["version"]!.ToString()));
+    }
+
+    [Fact]
+    public void Sale_on_the_pin_pad_then_its_refund()
+    {
+        var sale = w.Post("/pos/sale", new { dataVisor = new { Total = "1500", FacturaNo = "BO-TEST-000101" } });
+        Assert.True(sale["ok"]!.GetValue<bool>(), sale.ToJsonString());
+        var tx = sale["tx"]!;
+        Assert.Equal(1500, tx["monto"]!.GetValue<int>());
+        Assert.Equal("BO-TEST-000101", tx["transaccion"]!.ToString());
+        Assert.Contains("TOTAL: $ 1500", tx["response"]!.ToString().Split('|')[15]);
+
+        var refund = w.Post("/pos/refund", new { operation = int.Parse(tx["transaccion_tbk"]!.ToString()) });
+        Assert.Equal("Anulación aprobada", refund["tx"]!["estado"]!.ToString());
+        var again = w.Post("/pos/refund", new { operation = int.Parse(tx["transaccion_tbk"]!.ToString()) });
+        Assert.False(again["ok"]!.GetValue<bool>());
+        Assert.Contains("iRetCode: 04", again["tx"]!["estado"]!.ToString());
+    }
+
+    [Fact]
+    public void Pin_pad_connection_test_and_sales_refused_before_reaching_the_terminal()
+    {
+        Assert.True(w.Post("/pos/test", new { })["tx"]!["ok"]!.GetValue<bool>());
+        var noOrder = w.Post("/pos/sale", new { dataVisor = new { Total = "100" } });
+        Assert.Equal(-1, noOrder["tx"]!["iret_code"]!.GetValue<int>());
+        var zero = w.Post("/pos/sale", new { dataVisor = new { Total = "0", FacturaNo = "BO-TEST-000102" } });
+        Assert.Equal(72, zero["tx"]!["iret_code"]!.GetValue<int>());
+    }
+
+    [Fact]
+    public void Ticket_is_printed_through_the_spooler_and_the_printer_reports_ok()
+    {
+        Assert.Contains("ESCPOS-StandIn", w.Get("/printer/list")["printers"]!.AsArray().Select(p => p!.ToString()));
+        Assert.True(w.Post("/printer/status", new { })["ok"]!.GetValue<bool>());
+        var before = Directory.Exists(w.JobsDir) ? Directory.GetFiles(w.JobsDir).Length : 0;
+
+        var res = w.Post("/printer/print", new { printText = "Entrada general\nFila 7 asiento 12\n" });
+        Assert.True(res["ok"]!.GetValue<bool>(), res.ToJsonString());
+        var job = Directory.GetFiles(w.JobsDir).OrderBy(File.GetLastWriteTimeUtc).Last();
+        Assert.Equal(before + 1, Directory.GetFiles(w.JobsDir).Length);
+        var bytes = File.ReadAllBytes(job);
+        Assert.Contains("Fila 7 asiento 12", Encoding.ASCII.GetString(bytes));
+        Assert.Equal(new byte[] { 0x1D, 0x56 }, bytes[^4..^2]);   // GS V: corte
+
+        var unknown = w.Post("/printer/print", new { usbPrinterName = "NoSuchPrinter", printText = "x" });
+        Assert.Contains("no está instalada", unknown["message"]!.ToString());
+    }
+
+    [Fact]
+    public void Tunnel_commands_come_back_and_a_repeated_money_command_runs_once()
+    {
+        var id = Guid.NewGuid().ToString();
+        var payload = new { dataVisor = new { Total = "700", FacturaNo = "BO-TUNNEL-000201" } };
+        var first = w.Command("pos.sale", payload, id);
+        var second = w.Command("pos.sale", payload, id);
+        Assert.True(first["ok"]!.GetValue<bool>(), first.ToJsonString());
+        Assert.Equal(first["result"]!.ToJsonString(), second["result"]!.ToJsonString());
+        Assert.Single(w.PinPadLog, l => l.Contains("<- 0200|000000700|000201"));
+
+        var unknown = w.Command("no.such.command");
+        Assert.False(unknown["ok"]!.GetValue<bool>());
+        Assert.Contains("no.such.command", unknown["error"]!.ToString());
+
+        var speed = w.Command("net.speedtest", new { bytes = 100_000 });
+        Assert.Equal(100_000, speed["result"]!["totalBytes"]!.GetValue<long>());
+    }
+}
