@@ -32,7 +32,8 @@ public sealed class WorkerHost : IDisposable
 
         var port = CentreStandIn.FreePort();
         BaseUrl = $"http://127.0.0.1:{port}";
-        Start("dotnet", $"\"{Built("002_WorkerServiceTotem", "WorkerServiceTotem.dll")}\"", Dir, null, new()
+        // The apphost, as `dotnet run` starts it: the update relaunches this same executable.
+        Start(Built("002_WorkerServiceTotem", "WorkerServiceTotem"), "", Dir, null, new()
         {
             ["Agent__WorkDir"] = WorkDir, ["Agent__LocalApiPort"] = port.ToString(),
             ["Agent__AdminBaseUrl"] = Centre.BaseUrl, ["Ecosystem__CentreBaseUrl"] = Centre.BaseUrl,

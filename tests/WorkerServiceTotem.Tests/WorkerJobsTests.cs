@@ -81,4 +81,27 @@ public class WorkerJobsTests(WorkerHost w)
         var speed = w.Command("net.speedtest", new { bytes = 100_000 });
         Assert.Equal(100_000, speed["result"]!["totalBytes"]!.GetValue<long>());
     }
+
+    [Fact]
+    public void Update_order_with_a_wrong_hash_is_refused_and_a_good_one_reaches_apply_update()
+    {
+        var msi = new ByteArrayContent(System.Security.Cryptography.RandomNumberGenerator.GetBytes(200_000));
+        string Push(string query) => System.Text.Json.Nodes.JsonNode.Parse(w.Http.PostAsync(w.Centre.BaseUrl + "/control/update?" + query, msi).Result
+            .Content.ReadAsStringAsync().Result)!["orderId"]!.ToString();
+        string Outcome(string order)
+        {
+            System.Text.Json.Nodes.JsonNode? r = null;
+            CentreStandIn.WaitUntil(() => (r = w.Centre.Reports("report").FirstOrDefault(x => x!["data"]!["orderId"]!.ToString() == order)) != null, TimeSpan.FromSeconds(60));
+            return r!["data"]!["outcome"] + " " + r["data"]!["detail"];
+        }
+
+        Assert.Contains("failed SHA-256 no coincide", Outcome(Push("version=7.0.0&sha256=00")));
+        var good = Push("version=7.0.1");
+        var outcome = Outcome(good);
+        Assert.StartsWith("failed", outcome);
+        Assert.Contains("msiexec", outcome);
+        var states = w.Centre.Reports("progress").Where(x => x!["data"]!["orderId"]!.ToString() == good).Select(x => x!["data"]!["state"]!.ToString()).ToList();
+        Assert.Contains("Verified", states);
+        Assert.Contains("Installing", states);
+    }
 }
