@@ -14,7 +14,8 @@ builder.Services.AddSignalR(o => o.EnableDetailedErrors = true);
 builder.Services.AddSingleton<CentreState>();
 var app = builder.Build();
 var state = app.Services.GetRequiredService<CentreState>();
-state.LocalCopyDir = app.Configuration["LocalCopyDir"] ?? "";
+// Carpeta de la copia local: por omisión la de prueba que acompaña al stand-in (local-copy/).
+state.LocalCopyDir = Path.GetFullPath(app.Configuration["LocalCopyDir"] is { Length: > 0 } d ? d : "local-copy", AppContext.BaseDirectory);
 var apiKey = app.Configuration["ApiKey"] ?? "";
 
 app.MapHub<TunnelHub>("/signalr/totem-tunnel");
@@ -112,17 +113,19 @@ app.MapGet("/api/v1/agent/local-copy/manifest", (HttpContext ctx) =>
     {
         var ruta = "/" + Path.GetRelativePath(dir, f).Replace('\\', '/');
         var ext = Path.GetExtension(f).ToLowerInvariant();
-        var tipo = ext is ".html" or ".htm" ? "pagina"
-            : ruta.EndsWith("/config.json", StringComparison.OrdinalIgnoreCase) ? "config"
-            : ext == ".json" ? "datos"
+        // Páginas: .html o sin extensión fuera de /api (p. ej. /visor); datos: .json o bajo /api.
+        var tipo = ruta.EndsWith("/config.json", StringComparison.OrdinalIgnoreCase) ? "config"
             : ext is ".png" or ".jpg" or ".jpeg" or ".gif" or ".svg" or ".webp" ? "imagen"
+            : ext == ".json" || ruta.StartsWith("/api/") ? "datos"
+            : ext is ".html" or ".htm" or "" ? "pagina"
             : "estatico";
         using var fs = File.OpenRead(f);
         return new
         {
             ruta, tipo, sha256 = Convert.ToHexString(SHA256.HashData(fs)).ToLowerInvariant(),
             tamano = new FileInfo(f).Length,
-            contentType = types.TryGetContentType(f, out var ct) ? ct : "application/octet-stream",
+            contentType = tipo == "pagina" ? "text/html; charset=utf-8" : tipo is "datos" or "config" ? "application/json"
+                : types.TryGetContentType(f, out var ct) ? ct : "application/octet-stream",
             url = "/api/v1/agent/local-copy/files" + ruta,
         };
     }).ToList();

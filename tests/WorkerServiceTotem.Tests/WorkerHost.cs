@@ -53,8 +53,8 @@ public sealed class WorkerHost : IDisposable
     }
 
     /// <summary>Sends a command to the worker through the stand-in's tunnel hub and returns its CommandResult.</summary>
-    public JsonNode Command(string type, object? payload = null, string? id = null)
-        => Post("/control/command", new { type, payload, id, wait = 60 }, Centre.BaseUrl);
+    public JsonNode Command(string type, object? payload = null, string? id = null, int wait = 50)
+        => Post("/control/command", new { type, payload, id, wait }, Centre.BaseUrl);
 
     private static string Built(string project, string dll) =>
         Directory.GetFiles(Path.Combine(CentreStandIn.RepoRoot, project, "bin"), dll, SearchOption.AllDirectories)

@@ -104,4 +104,33 @@ public class WorkerJobsTests(WorkerHost w)
         Assert.Contains("Verified", states);
         Assert.Contains("Installing", states);
     }
+
+    [Fact]
+    public void Local_mode_copy_switch_sale_print_and_sync()
+    {
+        w.Command("local.refresh", wait: 1);   // local.refresh no devuelve CommandResult
+        CentreStandIn.WaitUntil(() => w.Get("/kiosk/modo")["modo"]!["packageOk"]!.GetValue<bool>(), TimeSpan.FromSeconds(30));
+        Assert.Contains("modo local", w.Http.GetStringAsync(w.BaseUrl + "/visor").Result);
+        Assert.Contains("Entrada general", w.Http.PostAsync(w.BaseUrl + "/api/v1/totem/catalog", null).Result.Content.ReadAsStringAsync().Result);
+
+        var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes("kc-local-act:2468"))).ToLowerInvariant();
+        Assert.True(w.Post("/kiosk/activation-hash", new { hash, len = 4 })["ok"]!.GetValue<bool>());
+        Assert.Equal("codigo_incorrecto", w.Post("/kiosk/modo", new { modo = "local", codigo = "1357" })["motivo"]!.ToString());
+        Assert.EndsWith("/visor", w.Post("/kiosk/modo", new { modo = "local", codigo = "2468" })["modo"]!["urlInicioKiosco"]!.ToString());
+
+        w.Post("/control/refuse-sale?buyOrder=LOCAL-TEST-000402", new { }, w.Centre.BaseUrl);
+        object Sale(string bo, int amount, object[] items) => new { buyOrder = bo, amount, medioPago = "TransBank", items };
+        var ok = w.Post("/api/v1/totem/sale/execute", Sale("LOCAL-TEST-000401", 3900,
+            [new { id = "101", extra = 0, price = "1500", quantity = 2 }, new { id = "102", extra = 0, price = "900", quantity = 1 }]));
+        Assert.True(ok["success"]!.GetValue<bool>(), ok.ToJsonString());
+        Assert.True(w.Post("/api/v1/totem/sale/execute", Sale("LOCAL-TEST-000402", 2000, [new { id = "201", extra = 1, price = "2000", quantity = 1 }]))["success"]!.GetValue<bool>());
+        var mismatch = w.Post("/api/v1/totem/sale/execute", Sale("LOCAL-TEST-000403", 100, [new { id = "101", extra = 0, price = "1500", quantity = 1 }]));
+        Assert.Equal("amount_mismatch", mismatch["message"]!.ToString());
+
+        Assert.True(w.Get("/api/v1/totem/sale/verdict?buyOrder=LOCAL-TEST-000401")["charged"]!.GetValue<bool>());
+        Assert.True(w.Get("/api/v1/totem/sale/print-status?buyOrder=LOCAL-TEST-000401")["ticketOk"]!.GetValue<bool>());
+        CentreStandIn.WaitUntil(() => w.Centre.Reports("local-sales").Any(r => r!["data"]!["BuyOrder"]!.ToString() == "LOCAL-TEST-000401")
+            && File.Exists(Path.Combine(w.WorkDir, "local", "ventas", "apartadas", "LOCAL-TEST-000402.json")), TimeSpan.FromSeconds(90));
+        Assert.Single(w.PinPadLog, l => l.Contains("<- 0200|000003900"));
+    }
 }
