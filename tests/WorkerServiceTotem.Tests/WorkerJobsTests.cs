@@ -59,6 +59,11 @@ public class WorkerJobsTests(WorkerHost w)
         Assert.Contains("Fila 7 asiento 12", Encoding.ASCII.GetString(bytes));
         Assert.Equal(new byte[] { 0x1D, 0x56 }, bytes[^4..^2]);   // GS V: corte
 
+        var seen = Directory.GetFiles(w.JobsDir).ToHashSet();
+        Assert.True(w.Post("/printer/print", new { printText = "[[TICKET_EVENTO_V1]]\nConcierto\n[[QR]]https://qr.example/t/42[[/QR]]\n" })["ok"]!.GetValue<bool>());
+        Assert.Contains(Directory.GetFiles(w.JobsDir).Where(f => !seen.Contains(f)),
+            f => Convert.ToHexString(File.ReadAllBytes(f)).Contains("1D7630"));   // GS v 0: QR en raster
+
         var unknown = w.Post("/printer/print", new { usbPrinterName = "NoSuchPrinter", printText = "x" });
         Assert.Contains("no está instalada", unknown["message"]!.ToString());
     }
