@@ -30,6 +30,10 @@ public sealed class WorkerHost : IDisposable
         Start("dotnet", $"\"{Built("stubs/PinPad", "PinPad.dll")}\" {Dir}/pinpad", Dir, PinPadLog);
         CentreStandIn.WaitUntil(() => PinPadLog.Any(l => l.Contains("listening")), TimeSpan.FromSeconds(20));
 
+        // A failed install left by an earlier process: the next start must report it.
+        WorkerServiceTotem.Update.UpdateResultStore.Write(new WorkerServiceTotem.Update.UpdateResultStore(WorkDir).Path,
+            new() { OrderId = "order-before-restart", Success = false, ExitCode = 1603, DurationMs = 4200, ErrorMessage = "msiexec 1603" });
+
         var port = CentreStandIn.FreePort();
         BaseUrl = $"http://127.0.0.1:{port}";
         // The apphost, as `dotnet run` starts it: the update relaunches this same executable.

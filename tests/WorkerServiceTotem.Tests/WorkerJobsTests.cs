@@ -100,6 +100,8 @@ public class WorkerJobsTests(WorkerHost w)
             return r!["data"]!["outcome"] + " " + r["data"]!["detail"];
         }
 
+        Assert.Equal("failed exitCode=1603 duration=4200ms error=msiexec 1603", Outcome("order-before-restart"));
+        Assert.False(File.Exists(new WorkerServiceTotem.Update.UpdateResultStore(w.WorkDir).Path));
         Assert.Contains("failed SHA-256 no coincide", Outcome(Push("version=7.0.0&sha256=00")));
         var good = Push("version=7.0.1");
         var outcome = Outcome(good);
