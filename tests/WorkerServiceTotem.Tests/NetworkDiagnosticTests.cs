@@ -9,6 +9,12 @@ namespace WorkerServiceTotem.Tests;
 
 public class NetworkDiagnosticTests
 {
+    /// <summary>The README runs the tests in a loopback-only network namespace: no adapter has a
+    /// gateway there, so nothing (the live monitor's gateway ping included) leaves this machine.</summary>
+    [Fact]
+    public void No_adapter_is_picked_without_a_default_gateway()
+        => Assert.Null(NetworkDiagnosticService.GetActiveAdapter());
+
     [Fact]
     public async Task Ping_statistics_count_the_replies()
     {

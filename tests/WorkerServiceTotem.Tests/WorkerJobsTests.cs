@@ -140,4 +140,17 @@ public class WorkerJobsTests(WorkerHost w)
             && File.Exists(Path.Combine(w.WorkDir, "local", "ventas", "apartadas", "LOCAL-TEST-000402.json")), TimeSpan.FromSeconds(90));
         Assert.Single(w.PinPadLog, l => l.Contains("<- 0200|000003900"));
     }
+
+    [Fact]
+    public void Live_network_monitor_reports_until_stopped()
+    {
+        w.Post("/control/live-net/start", new { }, w.Centre.BaseUrl);
+        CentreStandIn.WaitUntil(() => w.Centre.Reports("net-live").Count >= 2, TimeSpan.FromSeconds(20));
+        w.Post("/control/live-net/stop", new { }, w.Centre.BaseUrl);
+        Thread.Sleep(1000);
+        var n = w.Centre.Reports("net-live").Count;
+        Thread.Sleep(4500);
+        Assert.Equal(n, w.Centre.Reports("net-live").Count);
+        Assert.NotNull(w.Centre.Reports("net-live")[0]!["data"]!["snapshot"]);
+    }
 }
