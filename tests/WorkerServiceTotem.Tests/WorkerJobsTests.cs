@@ -83,6 +83,10 @@ public class WorkerJobsTests(WorkerHost w)
         Assert.False(unknown["ok"]!.GetValue<bool>());
         Assert.Contains("no.such.command", unknown["error"]!.ToString());
 
+        var diag = w.Command("net.diagnose")["result"]!;
+        Assert.Equal(200, diag["http"]!["status"]!.GetValue<int>());
+        Assert.Contains("127.0.0.1", diag["dns"]!["addresses"]!.ToJsonString());
+
         var speed = w.Command("net.speedtest", new { bytes = 100_000 });
         Assert.Equal(100_000, speed["result"]!["totalBytes"]!.GetValue<long>());
     }
