@@ -51,8 +51,6 @@ app.Map("/{**path}", async ctx =>
             await peer.CloseAsync();
             return;
         }
-        // One pairing per agent connection: it is no longer offered to other viewers.
-        agents.TryRemove(new KeyValuePair<string, Peer>(id, agent));
         var sessionId = Guid.NewGuid().ToString("N");
         peer.Partner = agent;
         log.LogInformation("sesion {Session}: viewer -> agente {Id}", sessionId, id);
@@ -92,7 +90,7 @@ sealed class Peer(WebSocket ws)
             do
             {
                 r = await ws.ReceiveAsync(buffer, ct);
-                if (r.MessageType == WebSocketMessageType.Close) return null;
+                if (r.MessageType == WebSocketMessageType.Close) { await CloseAsync(); return null; }
                 ms.Write(buffer, 0, r.Count);
             } while (!r.EndOfMessage);
             return ms.ToArray();
@@ -115,10 +113,11 @@ sealed class Peer(WebSocket ws)
         finally { _send.Release(); }
     }
 
+    // Sends the close frame without waiting for the other side's answer.
     public async Task CloseAsync()
     {
         await _send.WaitAsync();
-        try { if (ws.State is WebSocketState.Open or WebSocketState.CloseReceived) await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "fin", CancellationToken.None); }
+        try { if (ws.State is WebSocketState.Open or WebSocketState.CloseReceived) await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "fin", CancellationToken.None); }
         catch { }
         finally { _send.Release(); }
     }
