@@ -48,7 +48,7 @@ public sealed class ScreenStreamer : IDisposable
     private volatile bool _ackSupported;
     private long _lastAckTicks;      // Environment.TickCount64 del ultimo ack
     private long _frameSequence;     // monotonic, assigned per encoded frame
-    private readonly Channel<VideoFrameMsg> _frameChannel = Channel.CreateUnbounded<VideoFrameMsg>(new UnboundedChannelOptions { SingleReader = true, SingleWriter = true });
+    private readonly Channel<VideoFrameMsg> _frameChannel = Channel.CreateUnbounded<VideoFrameMsg>(new UnboundedChannelOptions { SingleReader = false, SingleWriter = true });
 
     // Raw frame channel - el capture manda bitmaps aca sin bloquear. Lo consume
     // RunProcessingLoopAsync y manda al encoder. "Last value wins": si el encoder
