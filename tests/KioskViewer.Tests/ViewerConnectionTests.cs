@@ -44,11 +44,11 @@ public class ViewerConnectionTests : IClassFixture<RelayStandIn>
         Assert.Contains("ocupado", busy.Message);
 
         var client = new ViewerClient(channel);
-        var ready = new TaskCompletionSource<(int, int)>();
-        var decoded = new TaskCompletionSource<(int, int)>();
-        var windows = new TaskCompletionSource<WindowListMsg>();
-        var action = new TaskCompletionSource<ActionResultMsg>();
-        var disconnected = new TaskCompletionSource<bool>();
+        var ready = new TaskCompletionSource<(int, int)>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var decoded = new TaskCompletionSource<(int, int)>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var windows = new TaskCompletionSource<WindowListMsg>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var action = new TaskCompletionSource<ActionResultMsg>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var disconnected = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         client.OnAgentReady += (w, h) => ready.TrySetResult((w, h));
         client.OnNv12Decoded += (_, w, h) => decoded.TrySetResult((w, h));
         client.OnWindowList += l => windows.TrySetResult(l);
