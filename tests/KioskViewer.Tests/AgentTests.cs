@@ -17,7 +17,7 @@ public class AgentTests : IClassFixture<RelayStandIn>
     public AgentTests(RelayStandIn relay) => _relay = relay;
 
     private static Process Start(string file, string args) =>
-        Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true })!;
+        Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false })!;
 
     [Fact]
     public async Task Agent_authenticates_streams_its_screen_kills_processes_and_sends_ctrl_alt_del_to_the_worker()
@@ -72,6 +72,8 @@ public class AgentTests : IClassFixture<RelayStandIn>
             var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "kv-protegido")).FullName;
             File.Copy("/bin/sleep", Path.Combine(dir, "svchost"), true);
             using var guarded = Start(Path.Combine(dir, "svchost"), "60");
+            // Right after the fork the child still carries the test host's name.
+            WaitUntil(() => Process.GetProcessById(guarded.Id).ProcessName == "svchost", TimeSpan.FromSeconds(10));
             await client.SendCommandAsync(MessageType.KillProcess, new KillProcessMsg { Pid = guarded.Id });
             var refused = results.Take(new CancellationTokenSource(10000).Token);
             Assert.False(refused.Ok);
