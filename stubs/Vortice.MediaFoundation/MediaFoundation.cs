@@ -11,7 +11,6 @@ public readonly struct Result
 {
     public Result(int code) => Code = code;
     public int Code { get; }
-    public bool Success => Code >= 0;
     public void CheckError()
     {
         if (Code < 0) throw new COMException($"HRESULT 0x{Code:X8}", Code);
@@ -21,7 +20,6 @@ public readonly struct Result
 public enum TMessageType
 {
     MessageCommandFlush = 0,
-    MessageCommandDrain = 1,
     MessageNotifyBeginStreaming = 0x10000000,
     MessageNotifyEndStreaming = 0x10000001,
     MessageNotifyEndOfStream = 0x10000002,
