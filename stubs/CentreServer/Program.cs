@@ -25,9 +25,10 @@ app.MapHub<AgentUpdateHub>("/signalr/totem-agent-update");
 bool KeyOk(HttpContext ctx) => ctx.Request.Headers["X-Api-Key"].ToString() == apiKey;
 IResult Unauthorized() => Results.Json(new { ok = false, error = "api_key_invalida" }, statusCode: 401);
 
-async Task<IResult> Store(HttpContext ctx, string kind, bool checkKey = true)
+// Las rutas que lo usan son RequestDelegate: la respuesta se escribe aquí.
+async Task Store(HttpContext ctx, string kind, bool checkKey = true)
 {
-    if (checkKey && !KeyOk(ctx)) return Unauthorized();
+    if (checkKey && !KeyOk(ctx)) { await Unauthorized().ExecuteAsync(ctx); return; }
     JsonNode? node;
     if (ctx.Request.HasFormContentType)
         node = new JsonObject((await ctx.Request.ReadFormAsync()).Select(kv => KeyValuePair.Create(kv.Key, (JsonNode?)JsonValue.Create(kv.Value.ToString()))));
@@ -39,7 +40,7 @@ async Task<IResult> Store(HttpContext ctx, string kind, bool checkKey = true)
     state.Record(kind, node);
     // Un informe final (por el hub o por HTTP) cierra la orden vigente.
     if (kind == "report" && state.CurrentOrder?.OrderId == node?["orderId"]?.ToString()) state.CurrentOrder = null;
-    return Results.Json(new { ok = true });
+    await Results.Json(new { ok = true }).ExecuteAsync(ctx);
 }
 
 app.MapGet("/healthz", () => Results.Json(new { ok = true }));
@@ -148,7 +149,7 @@ app.MapGet("/control/tunnels", () => Results.Json(state.Tunnels.Values));
 // Envía un comando al tótem conectado y espera su CommandResult (wait segundos, 30 por omisión).
 app.MapPost("/control/command", async (CommandRequest req, IHubContext<TunnelHub> hub) =>
 {
-    var target = state.Tunnels.Values.Where(t => req.DeviceId == null || t.DeviceId == req.DeviceId).OrderByDescending(t => t.ConnectedUtc).FirstOrDefault();
+    var target = state.Tunnels.Values.OrderByDescending(t => t.ConnectedUtc).FirstOrDefault();
     if (target == null) return Results.Json(new { ok = false, error = "sin_totem_conectado" }, statusCode: 409);
     var id = req.Id ?? Guid.NewGuid().ToString("D");
     var tcs = state.PendingCommands.GetOrAdd(id, _ => new(TaskCreationOptions.RunContinuationsAsynchronously));
@@ -157,8 +158,6 @@ app.MapPost("/control/command", async (CommandRequest req, IHubContext<TunnelHub
     var done = await Task.WhenAny(tcs.Task, Task.Delay(TimeSpan.FromSeconds(req.Wait ?? 30)));
     return done == tcs.Task ? Results.Json(tcs.Task.Result) : Results.Json(new { id, pending = true }, statusCode: 202);
 });
-app.MapGet("/control/command/{id}", (string id) =>
-    Results.Json(state.Reports.GetValueOrDefault("command-results")?.Where(r => r?["id"]?.ToString() == id).ToArray() ?? []));
 app.MapPost("/control/anchor-mac", async (string mac, IHubContext<TunnelHub> hub) =>
 {
     foreach (var t in state.Tunnels.Values) await hub.Clients.Client(t.ConnectionId).SendAsync("AnchorMac", mac);
@@ -213,7 +212,7 @@ app.MapPost("/control/refuse-sale", (string buyOrder) => { state.RefusedSales[bu
 
 app.Run();
 
-public sealed record CommandRequest(string Type, JsonElement? Payload, string? Id, string? DeviceId, int? Wait);
+public sealed record CommandRequest(string Type, JsonElement? Payload, string? Id, int? Wait);
 public sealed record UpdateOrder(string OrderId, string Version, string MsiUrl, string Sha256, bool AllowDowngrade, byte[] Msi);
 public sealed record TunnelInfo(string ConnectionId, string DeviceId, string Mac, int TotemId, string AgentId, string Version, DateTime ConnectedUtc);
 

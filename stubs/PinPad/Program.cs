@@ -80,12 +80,6 @@ while (port.Read(one, 0, 1) == 1)
             Thread.Sleep(100);
             Send(Frame(lastSale != null ? "0260" + lastSale[4..] : "0260|11"));
             break;
-        case "0500":
-            Send([ACK]);
-            Thread.Sleep(100);
-            Send(Frame("0510|00|597000000001|STANDIN1"));
-            lastSale = null;
-            break;
         default:
             Send([NAK]);
             break;

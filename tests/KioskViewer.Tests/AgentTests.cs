@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Drawing;
 using System.Net;
+using System.Net.Sockets;
 using KioskViewer.Core;
 using KioskViewer.Network;
 using KioskViewer.Protocol;
@@ -44,6 +45,18 @@ public class AgentTests : IClassFixture<RelayStandIn>
                 }
             });
             Assert.Contains("incorrecta", wrong.Message);
+
+            // LAN (por IP), as ViewerForm connects: TCP straight to the agent's port, no password.
+            var tcp = new TcpClient { NoDelay = true };
+            await tcp.ConnectAsync("127.0.0.1", StreamMessageChannel.LanPort);
+            await using (var lan = new StreamMessageChannel(tcp.GetStream(), tcp))
+            {
+                await lan.SendAsync(MessageType.StartCapture, new StartCaptureMsg { SessionToken = "lan" }, None);
+                Assert.True(Receive<AgentReadyMsg>(await lan.ReceiveAsync(None), MessageType.AgentReady).ScreenWidth > 0);
+                // The agent closes the link once the session is over, and is free again.
+                await lan.SendAsync(MessageType.SessionEnd, new SessionEndMsg(), None);
+                await Assert.ThrowsAnyAsync<Exception>(async () => { while (true) await lan.ReceiveAsync(None); });
+            }
 
             // The agent registers again after the refused viewer.
             WaitUntil(() => (channel = RelayViewerTransport.ConnectAsync(_relay.Url, "KV-TEST-AGNT", "clave-agente", None).Result) != null, TimeSpan.FromSeconds(30));

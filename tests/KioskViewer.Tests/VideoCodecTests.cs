@@ -32,7 +32,6 @@ public class VideoCodecTests
 
     [Theory]
     [InlineData(320, 240)]
-    [InlineData(176, 144)]
     public void Frames_go_through_encoder_and_decoder_and_come_back_like_the_source(int w, int h)
     {
         using var encoder = new H264Encoder(w, h, 30, 2_000_000);

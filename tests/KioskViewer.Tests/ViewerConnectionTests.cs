@@ -1,6 +1,4 @@
 using System.Drawing;
-using System.Net;
-using System.Net.Sockets;
 using System.Windows.Forms;
 using KioskViewer.Config;
 using KioskViewer.Core;
@@ -98,30 +96,6 @@ public class ViewerConnectionTests : IClassFixture<RelayStandIn>
 
         var offline = await Assert.ThrowsAnyAsync<Exception>(() => RelayViewerTransport.ConnectAsync(_relay.Url, "KV-NADIE-0000", "x", None));
         Assert.Contains("no está conectado", offline.Message);
-    }
-
-    [Fact]
-    public async Task Lan_channel_carries_frames_both_ways_over_tcp()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var accepting = listener.AcceptTcpClientAsync();
-        var tcp = new TcpClient();
-        await tcp.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
-        var served = await accepting;
-        listener.Stop();
-        await using var viewer = new StreamMessageChannel(tcp.GetStream(), tcp);
-        await using var agent = new StreamMessageChannel(served.GetStream(), served);
-
-        await Task.WhenAll(Enumerable.Range(0, 20).Select(i =>
-            viewer.SendAsync(MessageType.MouseMove, new MouseMoveMsg { RelX = i / 20f }, None).AsTask()));
-        var seen = new List<float>();
-        for (int i = 0; i < 20; i++)
-            seen.Add(Receive<MouseMoveMsg>(await agent.ReceiveAsync(None), MessageType.MouseMove).RelX);
-        Assert.Equal(Enumerable.Range(0, 20).Select(i => i / 20f).OrderBy(x => x), seen.OrderBy(x => x));
-
-        await agent.SendAsync(MessageType.AgentReady, new AgentReadyMsg { ScreenWidth = 1024 }, None);
-        Assert.Equal(1024, Receive<AgentReadyMsg>(await viewer.ReceiveAsync(None), MessageType.AgentReady).ScreenWidth);
     }
 
     [Fact]

@@ -9,19 +9,12 @@ namespace WorkerServiceTotem.Tests;
 public class IdentityTests
 {
     [Fact]
-    public async Task SystemInfo_keeps_the_device_id_and_loads_the_anchored_mac()
+    public void SystemInfo_loads_the_anchored_mac()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
         File.WriteAllText(Path.Combine(dir, "mac.anchor"), "AA-BB-CC-DD-EE-01");
         var opt = Options.Create(new AgentOptions { WorkDir = dir, CentreBaseUrl = "http://127.0.0.1:1", ApiKey = "k" });
-
-        var first = new SystemInfo(opt, NullLogger<SystemInfo>.Instance);
-        var ident = await first.GetIdentityAsync(CancellationToken.None);
-
-        Assert.Equal("AA-BB-CC-DD-EE-01", first.Mac);
-        Assert.True(Guid.TryParse(first.DeviceId, out _));
-        Assert.Equal((first.DeviceId, first.Mac, Environment.MachineName), (ident.DeviceId, ident.Mac, ident.MachineName));
-        Assert.Equal(File.ReadAllText(Path.Combine(dir, "device.id")).Trim(), first.DeviceId);
+        Assert.Equal("AA-BB-CC-DD-EE-01", new SystemInfo(opt, NullLogger<SystemInfo>.Instance).Mac);
     }
 
     [Fact]

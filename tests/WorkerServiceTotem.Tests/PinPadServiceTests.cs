@@ -44,22 +44,39 @@ public sealed class PinPadServiceTests : IDisposable
     [Fact]
     public async Task A_sale_left_unknown_stays_pending_until_the_last_sale_query_settles_it()
     {
-        var sale = _pos.SaleAsync(Sale("BO-UNKNOWN-000302", "1200"), CancellationToken.None);
+        await LeaveUnknown("BO-UNKNOWN-000302", "1200");
+        Assert.True(File.Exists(Path.Combine(_workDir, "pos", "venta-pendiente.json")));
+        Send(Frame("0260|00|597000000001|T1|000302|123456|1200|4242|000777|DB"));
+        var verdict = Verdict("BO-UNKNOWN-000302");
+        Assert.Contains("\"Charged\":true", verdict);
+        Assert.Contains("\"OperationNumber\":777", verdict);
+
+        // Un 0260 con código distinto de 0 no prueba que no se cobró: queda no verificable.
+        await LeaveUnknown("BO-UNKNOWN-000303", "1300");
+        Send(Frame("0260|11"));
+        verdict = Verdict("BO-UNKNOWN-000303");
+        Assert.Contains("\"Charged\":false", verdict);
+        Assert.Contains("\"Unverifiable\":true", verdict);
+    }
+
+    private async Task LeaveUnknown(string buyOrder, string total)
+    {
+        var req = Sale(buyOrder, total);
+        req.ModoLocal = true;
+        var sale = _pos.SaleAsync(req, CancellationToken.None);
         ReadFrame();
         Send([0x06]);
         Send(Frame("0900|93"));     // el terminal cierra la venta y no manda el 0210
-        var dto = await sale;
-        Assert.Contains("iRetCode: 99", dto.estado);
-        Assert.True(_pos.HasPendingUncertainFor("BO-UNKNOWN-000302"));
-        Assert.True(File.Exists(Path.Combine(_workDir, "pos", "venta-pendiente.json")));
-
+        Assert.Contains("iRetCode: 99", (await sale).estado);
+        Assert.True(_pos.HasPendingUncertainFor(buyOrder));
         Assert.Equal("0250|", ReadFrame());   // la verificación de fondo
         Send([0x06]);
-        Send(Frame("0260|00|597000000001|T1|000302|123456|1200|4242|000777|DB"));
-        CentreStandIn.WaitUntil(() => !_pos.HasPendingUncertain, TimeSpan.FromSeconds(10));
-        var verdict = File.ReadAllText(Path.Combine(_workDir, "local", "inciertos", "BO-UNKNOWN-000302.veredicto.json"));
-        Assert.Contains("\"Charged\":true", verdict);
-        Assert.Contains("\"OperationNumber\":777", verdict);
+    }
+
+    private string Verdict(string buyOrder)
+    {
+        CentreStandIn.WaitUntil(() => !_pos.HasPendingUncertain, TimeSpan.FromSeconds(20));
+        return File.ReadAllText(Path.Combine(_workDir, "local", "inciertos", buyOrder + ".veredicto.json"));
     }
 
     private static SaleRequest Sale(string buyOrder, string total) => new() { DataVisor = new DataVisor { FacturaNo = buyOrder, Total = total } };

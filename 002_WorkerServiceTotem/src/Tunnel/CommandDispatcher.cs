@@ -17,8 +17,6 @@ public sealed class CommandDispatcher
     public const string LocalRefreshType = "local.refresh";
     public const string ScreenShareStartType = "system.screenshare.start";
     public const string ScreenShareStopType = "system.screenshare.stop";
-    private const string EstadoAprobada = "Transacción Aprobada";
-    private const string EstadoAnulacionAprobada = "Anulación aprobada";
 
     private readonly LocalCopyService _copia;
     private readonly NetworkDiagnosticService _red;
@@ -66,6 +64,9 @@ public sealed class CommandDispatcher
                 case ScreenShareStopType:
                     _pantalla.Stop();
                     return (true, JsonSerializer.Serialize(new { ok = true }), null);
+                case CommandDedupStore.SaleType when _activity.IsUpdateFrozen:
+                case CommandDedupStore.RefundType when _activity.IsUpdateFrozen:
+                    return (false, "{}", "agent_updating");
                 case CommandDedupStore.SaleType:
                 {
                     var req = p.Deserialize<SaleRequest>(JsonDefaults.CaseInsensitive) ?? new SaleRequest();
@@ -73,14 +74,14 @@ public sealed class CommandDispatcher
                     req.SaleCycleTestSkipPinPad = p.ValueKind == JsonValueKind.Object
                         && p.EnumerateObject().Any(x => x.NameEquals("saleCycleTestSkipPinPad") && x.Value.ValueKind == JsonValueKind.True);
                     var dto = await _pinPad.SaleAsync(req, ct).ConfigureAwait(false);
-                    bool ok = string.Equals((dto.estado ?? "").Trim(), EstadoAprobada, StringComparison.OrdinalIgnoreCase);
+                    bool ok = string.Equals((dto.estado ?? "").Trim(), PinPadService.EstadoAprobada, StringComparison.OrdinalIgnoreCase);
                     return (ok, JsonSerializer.Serialize(dto), ok ? null : dto.estado);
                 }
                 case CommandDedupStore.RefundType:
                 {
                     var req = p.Deserialize<RefundRequest>(JsonDefaults.CaseInsensitive) ?? new RefundRequest();
                     var dto = await _pinPad.RefundAsync(req, ct).ConfigureAwait(false);
-                    bool ok = string.Equals((dto.estado ?? "").Trim(), EstadoAnulacionAprobada, StringComparison.OrdinalIgnoreCase);
+                    bool ok = string.Equals((dto.estado ?? "").Trim(), PinPadService.EstadoAnulacionAprobada, StringComparison.OrdinalIgnoreCase);
                     return (ok, JsonSerializer.Serialize(dto), ok ? null : dto.estado);
                 }
                 default:
