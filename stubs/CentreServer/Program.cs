@@ -137,6 +137,7 @@ app.MapGet("/api/v1/agent/local-copy/manifest", (HttpContext ctx) =>
 });
 app.MapGet("/api/v1/agent/local-copy/files/{**ruta}", (string ruta) =>
 {
+    if (state.FailingFiles.TryRemove("/" + ruta, out _)) return Results.StatusCode(503);
     var dir = Path.GetFullPath(state.LocalCopyDir);
     var f = Path.GetFullPath(Path.Combine(dir, ruta));
     return f.StartsWith(dir) && File.Exists(f) ? Results.File(f, "application/octet-stream") : Results.NotFound();
@@ -209,6 +210,7 @@ app.MapPost("/control/local-copy", (string dir, bool? elegible) =>
     return Results.Json(new { ok = true, dir = state.LocalCopyDir });
 });
 app.MapPost("/control/refuse-sale", (string buyOrder) => { state.RefusedSales[buyOrder] = true; return Results.Json(new { ok = true }); });
+app.MapPost("/control/fail-file", (string ruta) => { state.FailingFiles[ruta] = true; return Results.Json(new { ok = true }); });
 
 app.Run();
 
@@ -227,6 +229,7 @@ public sealed class CentreState
     public ConcurrentDictionary<string, bool> AutostartLocal { get; } = new();
     public ConcurrentDictionary<string, JsonObject> Sales { get; } = new();
     public ConcurrentDictionary<string, bool> RefusedSales { get; } = new();
+    public ConcurrentDictionary<string, bool> FailingFiles { get; } = new();
     public volatile UpdateOrder? CurrentOrder;
     public volatile string? UpdateBusyReason;
     public volatile string LocalCopyDir = "";

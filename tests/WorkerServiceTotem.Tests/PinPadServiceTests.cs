@@ -33,7 +33,7 @@ public sealed class PinPadServiceTests : IDisposable
     public async Task A_declined_reply_gives_the_matching_estado()
     {
         var sale = _pos.SaleAsync(Sale("BO-DECLINE-000301", "990"), CancellationToken.None);
-        Assert.StartsWith("0200|000000990|000301", ReadFrame());
+        Assert.StartsWith("0200|000000990|000301", ReadFrame(_terminal));
         Send([0x06]);
         Send(Frame("0210|54|597000000001|T1|000301||990"));
         var dto = await sale;
@@ -64,12 +64,12 @@ public sealed class PinPadServiceTests : IDisposable
         var req = Sale(buyOrder, total);
         req.ModoLocal = true;
         var sale = _pos.SaleAsync(req, CancellationToken.None);
-        ReadFrame();
+        ReadFrame(_terminal);
         Send([0x06]);
         Send(Frame("0900|93"));     // el terminal cierra la venta y no manda el 0210
         Assert.Contains("iRetCode: 99", (await sale).estado);
         Assert.True(_pos.HasPendingUncertainFor(buyOrder));
-        Assert.Equal("0250|", ReadFrame());   // la verificación de fondo
+        Assert.Equal("0250|", ReadFrame(_terminal));   // la verificación de fondo
         Send([0x06]);
     }
 
@@ -81,11 +81,11 @@ public sealed class PinPadServiceTests : IDisposable
 
     private static SaleRequest Sale(string buyOrder, string total) => new() { DataVisor = new DataVisor { FacturaNo = buyOrder, Total = total } };
 
-    private string ReadFrame()
+    internal static string ReadFrame(Stream terminal)
     {
         var buf = new List<byte>();
         var one = new byte[1];
-        while (_terminal.Read(one, 0, 1) == 1)
+        while (terminal.Read(one, 0, 1) == 1)
         {
             if (buf.Count == 0 && one[0] != 0x02) continue;
             buf.Add(one[0]);
@@ -94,7 +94,7 @@ public sealed class PinPadServiceTests : IDisposable
         throw new EndOfStreamException();
     }
 
-    private static byte[] Frame(string payload)
+    internal static byte[] Frame(string payload)
     {
         var f = new byte[payload.Length + 3];
         f[0] = 0x02;

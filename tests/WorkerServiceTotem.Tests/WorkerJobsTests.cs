@@ -1,4 +1,7 @@
+using System.Diagnostics;
+using System.Net.Http.Json;
 using System.Text;
+using System.Text.Json.Nodes;
 using Xunit;
 
 namespace WorkerServiceTotem.Tests;
@@ -119,8 +122,25 @@ public class WorkerJobsTests(WorkerHost w)
     [Fact]
     public void Local_mode_copy_switch_sale_print_and_sync()
     {
+        // La copia del stand-in, marcada, con una imagen cuya primera descarga falla: se omite y
+        // la revisión siguiente la vuelve a pedir.
+        var src = Path.Combine(CentreStandIn.RepoRoot, "stubs/CentreServer/local-copy");
+        var copy = Directory.CreateTempSubdirectory("copy-").FullName;
+        foreach (var f in Directory.GetFiles(src, "*", SearchOption.AllDirectories))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(copy, Path.GetRelativePath(src, f)))!);
+            File.Copy(f, Path.Combine(copy, Path.GetRelativePath(src, f)));
+        }
+        File.AppendAllText(Path.Combine(copy, "visor"), "<!-- copia de prueba -->");
+        Directory.CreateDirectory(Path.Combine(copy, "img"));
+        File.WriteAllBytes(Path.Combine(copy, "img", "logo.png"), [0x89, 0x50, 0x4E, 0x47]);
+        w.Post($"/control/local-copy?dir={copy}", new { }, w.Centre.BaseUrl);
+        w.Post("/control/fail-file?ruta=/img/logo.png", new { }, w.Centre.BaseUrl);
         w.Command("local.refresh", wait: 1);   // local.refresh no devuelve CommandResult
-        CentreStandIn.WaitUntil(() => w.Get("/kiosk/modo")["modo"]!["packageOk"]!.GetValue<bool>(), TimeSpan.FromSeconds(30));
+        CentreStandIn.WaitUntil(() => w.Http.GetStringAsync(w.BaseUrl + "/visor").Result.Contains("copia de prueba"), TimeSpan.FromSeconds(30));
+        w.Command("local.refresh", wait: 1);
+        CentreStandIn.WaitUntil(() => w.Http.GetAsync(w.BaseUrl + "/img/logo.png").Result.IsSuccessStatusCode, TimeSpan.FromSeconds(30));
+        Assert.True(w.Get("/kiosk/modo")["modo"]!["packageOk"]!.GetValue<bool>());
         Assert.Contains("modo local", w.Http.GetStringAsync(w.BaseUrl + "/visor").Result);
         Assert.Contains("Entrada general", w.Http.PostAsync(w.BaseUrl + "/api/v1/totem/catalog", null).Result.Content.ReadAsStringAsync().Result);
 
@@ -143,6 +163,37 @@ public class WorkerJobsTests(WorkerHost w)
         CentreStandIn.WaitUntil(() => w.Centre.Reports("local-sales").Any(r => r!["data"]!["BuyOrder"]!.ToString() == "LOCAL-TEST-000401")
             && File.Exists(Path.Combine(w.WorkDir, "local", "ventas", "apartadas", "LOCAL-TEST-000402.json")), TimeSpan.FromSeconds(90));
         Assert.Single(w.PinPadLog, l => l.Contains("<- 0200|000003900"));
+
+        // Un cobro incierto que la Última Venta da por no cobrado se reintenta y se cobra: el
+        // veredicto es el del reintento. La copia pone el PinPad en COM8, que juega la prueba.
+        var cfgPath = Path.Combine(copy, "kc-local", "config.json");
+        var cfg = JsonNode.Parse(File.ReadAllText(cfgPath))!;
+        cfg["pos"] = new JsonObject { ["comPort"] = 8 };
+        File.WriteAllText(cfgPath, cfg.ToJsonString());
+        var version = w.Get("/kiosk/modo")["modo"]!["packageVersion"]!.ToString();
+        w.Command("local.refresh", wait: 1);
+        CentreStandIn.WaitUntil(() => w.Get("/kiosk/modo")["modo"]!["packageVersion"]!.ToString() != version, TimeSpan.FromSeconds(30));
+        using var socat = Process.Start("socat", $"pty,raw,echo=0,link={w.Dir}/COM8 pty,raw,echo=0,link={w.Dir}/terminal8")!;
+        CentreStandIn.WaitUntil(() => File.Exists(Path.Combine(w.Dir, "terminal8")), TimeSpan.FromSeconds(10));
+        using var terminal = new FileStream(Path.Combine(w.Dir, "terminal8"), FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
+        void Answer(string frame) { terminal.Write([0x06]); terminal.Write(PinPadServiceTests.Frame(frame)); terminal.Flush(); }
+        JsonNode Execute(string reply)
+        {
+            var resp = w.Http.PostAsJsonAsync(w.BaseUrl + "/api/v1/totem/sale/execute", Sale("LOCAL-TEST-000404", 1500, [new { id = "101", extra = 0, price = "1500", quantity = 1 }]));
+            Assert.StartsWith("0200|000001500|000404", PinPadServiceTests.ReadFrame(terminal));
+            Answer(reply);
+            return JsonNode.Parse(resp.Result.Content.ReadAsStringAsync().Result)!;
+        }
+        JsonNode Verdict() => w.Get("/api/v1/totem/sale/verdict?buyOrder=LOCAL-TEST-000404&v=2");
+
+        Assert.False(Execute("0900|93")["success"]!.GetValue<bool>());   // sin 0210
+        Assert.Equal("0250|", PinPadServiceTests.ReadFrame(terminal));
+        Answer("0260|00|597000000001|T1|000999|123456|700|4242|000777|DB");   // la última venta es otra
+        CentreStandIn.WaitUntil(() => !Verdict()["inconcluyente"]!.GetValue<bool>(), TimeSpan.FromSeconds(30));
+        Assert.False(Verdict()["charged"]!.GetValue<bool>());
+        Assert.True(Execute("0210|00|597000000001|T1|000404|123456|1500|4242|000778|DB")["success"]!.GetValue<bool>());
+        Assert.True(Verdict()["charged"]!.GetValue<bool>());
+        socat.Kill();
     }
 
     [Fact]

@@ -76,12 +76,12 @@ public sealed class DeviceKeyProvider
             if (_rejected)
                 return (null, false);
 
-            // Lazy load happens once per process; a null result is cached too, so a tunnel.key
-            // written later is picked up only through SetProvisioned or a restart.
+            // Lazy load with retry: a null result is not cached, so a tunnel.key written later by
+            // the installation is picked up on the next call.
             if (!_loaded)
             {
                 _key = Cargar();
-                _loaded = true;
+                _loaded = _key is not null;
             }
 
             return (_key, _key is not null);

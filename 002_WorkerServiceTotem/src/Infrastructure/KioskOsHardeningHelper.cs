@@ -294,10 +294,10 @@ namespace WorkerServiceTotem.Infrastructure
             int cambios = 0;
             using var raizHklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
             // The names come from two places: the user's own Run key, and the machine-wide Run key
-            // read through the 64-bit view. Machine entries are approved per user in the "Run32"
-            // subkey of that user's hive, so every user gets a separate decision for the same HKLM
-            // entry.
-            foreach (var (raiz, sufijo) in new[] { (hive, "Run"), (raizHklm, "Run32") })
+            // read through the 64-bit view. Machine entries are approved per user in the "Run"
+            // subkey of that user's hive ("Run32" is for 32-bit entries), so every user gets a
+            // separate decision for the same HKLM entry.
+            foreach (var (raiz, sufijo) in new[] { (hive, "Run"), (raizHklm, "Run") })
             {
                 string[] nombres;
                 try

@@ -136,10 +136,11 @@ public static class SyveLiaAutostartHelper
                     if (!ext.Equals(".lnk", StringComparison.OrdinalIgnoreCase) &&
                         !ext.Equals(".url", StringComparison.OrdinalIgnoreCase)) continue;
 
-                    // Buscar el token del Visor en ASCII y UTF-16: los .lnk/URL suelen guardar el destino en UTF-16.
+                    // Buscar el token del Visor en ASCII y UTF-16: los .lnk/URL suelen guardar el destino en UTF-16,
+                    // que puede empezar en un byte par o impar del archivo.
                     var bytes = File.ReadAllBytes(file);
                     var ascii = Encoding.ASCII.GetString(bytes);
-                    var utf16 = Encoding.Unicode.GetString(bytes);
+                    var utf16 = Encoding.Unicode.GetString(bytes) + "\n" + Encoding.Unicode.GetString(bytes, Math.Min(1, bytes.Length), Math.Max(0, bytes.Length - 1));
                     if (!LooksLikeLegacyVisor(ascii) && !LooksLikeLegacyVisor(utf16)) continue;
 
                     File.Delete(file);

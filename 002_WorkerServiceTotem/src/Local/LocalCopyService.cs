@@ -204,7 +204,9 @@ public sealed class LocalCopyService : BackgroundService
 
         var falla = _copia.Aplicar(new ManifiestoCopia
         {
-            Version = d.Version!.ToLowerInvariant(),
+            // With an image skipped the version is that of the files applied, so the next check
+            // sees it differ from the manifest and fetches the missing image again.
+            Version = Version(archivos),
             GeneradoUtc = d.GeneradoUtc,
             AplicadoUtc = DateTime.UtcNow,
             Tema = d.Tema,

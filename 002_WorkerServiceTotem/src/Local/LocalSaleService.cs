@@ -87,6 +87,8 @@ public sealed class LocalSaleService : BackgroundService
     // Bloqueo local por papel agotado confirmado por la impresora: el visor
     // no cierra ventas hasta reponer el rollo. Interlocked.
     private int _sinPapel;
+    // Avisos de papel agotado recibidos: el vigía descarta una lectura pedida antes del último.
+    private int _avisosSinPapel;
 
     public LocalSaleService(
         IOptions<AgentOptions> opt,
@@ -191,7 +193,9 @@ public sealed class LocalSaleService : BackgroundService
         cobro = new Lazy<Task<PinPadChileDto>>(async () =>
         {
             // The InFlight record is written before the PIN pad is touched, so a restart
-            // mid-charge leaves evidence that a charge may have happened.
+            // mid-charge leaves evidence that a charge may have happened. A not-charged verdict
+            // left by an earlier try of this buyOrder is dropped, so Veredicto reads this charge.
+            _veredictos.TryRemove(key, out _);
             _dedup.Save(id, new CommandDedupStore.StoredResult { Success = false, ResultJson = "", ErrorMessage = "in_flight", StoredUtc = DateTime.UtcNow, Phase = CommandDedupStore.DedupPhase.InFlight, Type = TipoDedup, BuyOrder = key });
             var dto = SinAutorizacionDePrueba(
                 await _pinPad.SaleAsync(req, CancellationToken.None).ConfigureAwait(false),
@@ -921,6 +925,7 @@ public sealed class LocalSaleService : BackgroundService
         // Clears the OK mark first so the pre-charge check queries the printer again instead of
         // trusting a stale OK.
         Interlocked.Exchange(ref _impresoraOkTicks, 0);
+        Interlocked.Increment(ref _avisosSinPapel);
         // Exchange makes only the first caller start the watcher, so concurrent paper-out reports
         // never start a second one.
         if (Interlocked.Exchange(ref _sinPapel, 1) == 1)
@@ -940,14 +945,16 @@ public sealed class LocalSaleService : BackgroundService
         while (SinPapel)
         {
             await Task.Delay(SondeoPapel).ConfigureAwait(false);
+            var avisos = Volatile.Read(ref _avisosSinPapel);
             try
             {
                 var printer = await _printer
                     .GetStatusAsync(EstadoImpresora(_copia.Config), CancellationToken.None)
                     .ConfigureAwait(false);
                 // Only paper presence lifts the lock; printer.status alone is not enough, so a
-                // failing printer with paper still unlocks it but is not marked OK.
-                if (!printer.iPaperOK)
+                // failing printer with paper still unlocks it but is not marked OK. A paper-out
+                // report that came in during the query wins over its reading.
+                if (!printer.iPaperOK || avisos != Volatile.Read(ref _avisosSinPapel))
                 {
                     continue;
                 }

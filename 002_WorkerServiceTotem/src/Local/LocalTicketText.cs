@@ -203,8 +203,8 @@ internal static class LocalTicketText
     {
         if (string.IsNullOrWhiteSpace(value)) return "0";
         var i = value.IndexOf('.');
-        // A value with no '.' is returned exactly as received, without thousands separators.
-        if (i < 0) return value;
+        // A value with no '.' is a whole number and gets the same thousands separators.
+        if (i < 0) i = value.Length;
         try
         {
             // Only the part before the '.' is used, so decimals are cut off, not rounded. Example:

@@ -99,6 +99,7 @@ namespace WorkerServiceTotem.Printer
                 else
                 {
                     result = SetCharSet(2, ref sMessage_);
+                    if (!result) { try { CloseComm(ref questionSt); } catch { } }
                 }
             }
 
@@ -203,10 +204,10 @@ namespace WorkerServiceTotem.Printer
                             }
                             try
                             {
-                                sCommPort.ReadOutBuffer(ref value, ref sMessage_, StatusReadTimeoutMs);
+                                if (!sCommPort.ReadOutBuffer(ref value, ref sMessage_, StatusReadTimeoutMs)) { iPrinterOK_ = false; return false; }
                                 iValue = Convert.ToInt32(value);
                                 iCoverClosed_ = ((~iValue) & 4) > 0;
-                                iPapernoFeedButton_ = (iValue & 8) > 0;
+                                iPapernoFeedButton_ = ((~iValue) & 8) > 0;
                                 iPrintingOK_ = ((~iValue) & 32) > 0;
                                 iPrinterOK_ = ((~iValue) & 64) > 0;
                                 Write_log("GetPrinterStatus", "CoverClosed: " + iCoverClosed_.ToString());
@@ -234,7 +235,7 @@ namespace WorkerServiceTotem.Printer
                         }
                         try
                         {
-                            sCommPort.ReadOutBuffer(ref value, ref sMessage_, 1000);
+                            if (!sCommPort.ReadOutBuffer(ref value, ref sMessage_, 1000)) { iPrinterOK_ = false; return false; }
                             iValue = Convert.ToInt32(value);
                             iPaperLowOK_ = ((~iValue) & 8) > 0;
                             iPaperOK_ = ((~iValue) & 32) > 0;
@@ -329,7 +330,8 @@ namespace WorkerServiceTotem.Printer
             try
             {
                 ContentSent = true;
-                proceed = SendQrRaster(data, ref sMessage_);
+                // Buffered text goes out before the QR, so the buffer cleared below was sent.
+                proceed = (sStringout.Length == 0 || sCommPort.SendCommand(sStringout, ref sMessage_)) && SendQrRaster(data, ref sMessage_);
             }
             catch (Exception e)
             {
@@ -613,7 +615,7 @@ namespace WorkerServiceTotem.Printer
             }
 
             sStringout = sStringout + sCommand_ + "\r\n";
-            return false;
+            return true;
         }
 
         /// <summary>

@@ -83,7 +83,7 @@ namespace WorkerServiceTotem.Printer
                     try { sSerialPort.Dispose(); }
                     catch { /* discard path — already closed, nothing to release */ }
                 }
-                return false;
+                return true;
             }
             catch
             {

@@ -59,7 +59,7 @@ public sealed class cUsbRawPrinterPort : cSerialCommPortBaudRate
             // fresh one.
             _h = IntPtr.Zero;
         }
-        return false;
+        return true;
     }
 
     /// <summary>
