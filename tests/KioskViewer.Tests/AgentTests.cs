@@ -101,6 +101,11 @@ public class AgentTests : IClassFixture<RelayStandIn>
             Assert.Equal("TOKEN-1", ctx.Request.Headers["X-Screenshare-Token"]);
             ctx.Response.Close();
             await client.DisposeAsync();
+
+            // The stored identity, unreadable for a moment: loading throws instead of replacing it.
+            var stored = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "KioskViewer", "agent.json");
+            using (new FileStream(stored, FileMode.Open, FileAccess.Read, FileShare.Write))
+                Assert.Throws<IOException>(() => KioskViewer.Config.SettingsStore.LoadOrCreateAgent());
         }
         finally
         {

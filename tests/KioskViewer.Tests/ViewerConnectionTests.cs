@@ -1,4 +1,6 @@
 using System.Drawing;
+using System.Net.WebSockets;
+using System.Threading.Channels;
 using System.Windows.Forms;
 using KioskViewer.Config;
 using KioskViewer.Core;
@@ -82,6 +84,14 @@ public class ViewerConnectionTests : IClassFixture<RelayStandIn>
         Assert.Equal("Otro viewer tomó el control.", client.EndReason);
         await client.DisposeAsync();
         await agent.DisposeAsync();
+
+        // A socket that fails under the send pump makes the next sends throw instead of queuing.
+        var ws = new ClientWebSocket();
+        await ws.ConnectAsync(new Uri(_relay.Url), None);
+        var dead = new WsMessageChannel(ws);
+        ws.Abort();
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        await Assert.ThrowsAsync<ChannelClosedException>(async () => { while (true) await dead.SendAsync(MessageType.FrameAck, new FrameAckMsg(), timeout.Token); });
     }
 
     [Fact]

@@ -21,15 +21,16 @@ public static class SettingsStore
     {
         try
         {
-            // A file that cannot be read or parsed, or has an empty AgentId, leads to a new
-            // identity and password that overwrite the old ones.
+            // A file that cannot be parsed, or has an empty AgentId, leads to a new identity and
+            // password that overwrite the old ones; a file that cannot be read throws, so the
+            // stored identity is kept.
             if (File.Exists(AgentPath))
             {
                 var existing = JsonSerializer.Deserialize<AgentSettings>(File.ReadAllText(AgentPath));
                 if (existing != null && !string.IsNullOrEmpty(existing.AgentId)) return (existing, null);
             }
         }
-        catch { /* corrupto: se regenera */ }
+        catch (JsonException) { /* corrupto: se regenera */ }
 
         var s = new AgentSettings
         {

@@ -417,8 +417,8 @@ namespace KioskViewer.Forms
             Bitmap prev;
             // Swapped under the lock so OnPaint never picks up a bitmap that is being disposed.
             lock (_lock) { prev = _fallbackBmp; _fallbackBmp = bmp; }
-            // Disposed outside the lock. OnPaint copies the reference under the same lock, so once
-            // swapped out the old bitmap is no longer handed out.
+            // Disposed outside the lock. OnPaint draws under the same lock, so once swapped out the
+            // old bitmap is neither handed out nor still being drawn.
             prev?.Dispose();
             // Invalidate sólo, dejo que el WM_PAINT lo programe Windows sin
             // forzar un Update() síncrono.
@@ -442,15 +442,18 @@ namespace KioskViewer.Forms
             }
             // Vista previa del fallback GDI.
             Bitmap bmp;
-            lock (_lock) bmp = _fallbackBmp;
-            if (bmp != null)
+            lock (_lock)
             {
-                var dest = ComputeDestRect(ClientSize.Width, ClientSize.Height,
-                                           bmp.Width, bmp.Height);
-                e.Graphics.Clear(Color.Black);
-                e.Graphics.DrawImage(bmp, dest);
+                bmp = _fallbackBmp;
+                if (bmp != null)
+                {
+                    var dest = ComputeDestRect(ClientSize.Width, ClientSize.Height,
+                                               bmp.Width, bmp.Height);
+                    e.Graphics.Clear(Color.Black);
+                    e.Graphics.DrawImage(bmp, dest);
+                }
+                else e.Graphics.Clear(Color.Black);
             }
-            else e.Graphics.Clear(Color.Black);
         }
 
         // Cuando el panel deja de estar oculto CON vídeo (re-selección /

@@ -47,7 +47,9 @@ public sealed class WsMessageChannel : IMessageChannel, IAsyncDisposable
                 await _ws.SendAsync(bytes, WebSocketMessageType.Binary, endOfMessage: true, ct);
             }
         }
-        catch { /* cancel */ }
+        // A failed send closes the queue with its error, so the next SendAsync throws it instead
+        // of queuing for a pump that has stopped; after DisposeAsync the queue is already closed.
+        catch (Exception ex) { _sendQueue.Writer.TryComplete(ex); }
     }
 
     public async ValueTask<(MessageType, byte[])> ReceiveAsync(CancellationToken ct)
