@@ -128,8 +128,9 @@ public class WorkerJobsTests(WorkerHost w)
         var copy = Directory.CreateTempSubdirectory("copy-").FullName;
         foreach (var f in Directory.GetFiles(src, "*", SearchOption.AllDirectories))
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(copy, Path.GetRelativePath(src, f)))!);
-            File.Copy(f, Path.Combine(copy, Path.GetRelativePath(src, f)));
+            var to = Path.Combine(copy, Path.GetRelativePath(src, f));
+            Directory.CreateDirectory(Path.GetDirectoryName(to)!);
+            File.Copy(f, to);
         }
         File.AppendAllText(Path.Combine(copy, "visor"), "<!-- copia de prueba -->");
         Directory.CreateDirectory(Path.Combine(copy, "img"));
