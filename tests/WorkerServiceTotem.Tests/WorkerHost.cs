@@ -24,7 +24,7 @@ public sealed class WorkerHost : IDisposable
     public WorkerHost()
     {
         var root = CentreStandIn.RepoRoot;
-        File.Copy(Path.Combine(root, "002_WorkerServiceTotem/appsettings.json"), Path.Combine(Dir, "appsettings.json"));
+        File.Copy(Path.Combine(root, "WorkerServiceTotem/appsettings.json"), Path.Combine(Dir, "appsettings.json"));
         Start("socat", $"pty,raw,echo=0,link={Dir}/COM5 pty,raw,echo=0,link={Dir}/pinpad", Dir, null);
         CentreStandIn.WaitUntil(() => File.Exists(Path.Combine(Dir, "pinpad")), TimeSpan.FromSeconds(10));
         Start("dotnet", $"\"{Built("stubs/PinPad", "PinPad.dll")}\" {Dir}/pinpad", Dir, PinPadLog);
@@ -37,7 +37,7 @@ public sealed class WorkerHost : IDisposable
         var port = CentreStandIn.FreePort();
         BaseUrl = $"http://127.0.0.1:{port}";
         // The apphost, as `dotnet run` starts it: the update relaunches this same executable.
-        Start(Built("002_WorkerServiceTotem", "WorkerServiceTotem"), "", Dir, null, new()
+        Start(Built("WorkerServiceTotem", "WorkerServiceTotem"), "", Dir, null, new()
         {
             ["Agent__WorkDir"] = WorkDir, ["Agent__LocalApiPort"] = port.ToString(),
             ["Agent__AdminBaseUrl"] = Centre.BaseUrl, ["Ecosystem__CentreBaseUrl"] = Centre.BaseUrl,
