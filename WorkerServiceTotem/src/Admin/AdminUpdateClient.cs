@@ -353,7 +353,7 @@ public sealed class AdminUpdateClient : BackgroundService
             // never treats the connection as alive.
             if (string.IsNullOrWhiteSpace(mac)) return;
             // TotemId: si está configurado se envía; si es 0, se envía null.
-            int? totemId = _opt.TotemId > 0 ? _opt.TotemId : (int?)null;
+            int? totemId = _opt.TotemId > 0 ? _opt.TotemId : null;
             string agentId = _opt.AgentId ?? "";
             string version = (AgentInfo.GetAgentVersion() ?? "").Trim();
 

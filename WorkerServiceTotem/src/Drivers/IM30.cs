@@ -1182,7 +1182,7 @@ namespace WorkerServiceTotem.Drivers
                     string staleAmount = parts.Length > 1 ? parts[1] : "";
                     try
                     {
-                        PinPadPort.Write(new byte[] { (byte)6 }, 0, 1);
+                        PinPadPort.Write(new byte[] { 6 }, 0, 1);
                     }
                     catch (Exception ackStaleEx)
                     {

@@ -134,7 +134,7 @@ namespace WorkerServiceTotem.Printer
             // 10 bits per byte: 8 data bits plus start and stop bits, matching the 8N1 framing set
             // in InitCommPort. Example: 1000 bytes at 9600 baud gives 1041 + 500 = 1541 ms, raised
             // to the 3000 ms minimum; 100000 bytes gives 104666 ms, capped at 60000.
-            long wireMs = ((long)Math.Max(0, bytes) * 10L * 1000L) / baud + 500L;
+            long wireMs = (Math.Max(0, bytes) * 10L * 1000L) / baud + 500L;
             return (int)Math.Clamp(wireMs, DrainTimeoutMinMs, DrainTimeoutMaxMs);
         }
 
