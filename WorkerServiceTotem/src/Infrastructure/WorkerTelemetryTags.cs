@@ -22,8 +22,7 @@ public static class WorkerLogContext
 		{
 			// Blank or whitespace-only values are stored as null, so the enricher never tags an
 			// empty AgentId.
-			var t = string.IsNullOrWhiteSpace(value) ? null : value!.Trim();
-			_agentId = t;
+			_agentId = string.IsNullOrWhiteSpace(value) ? null : value!.Trim();
 		}
 	}
 

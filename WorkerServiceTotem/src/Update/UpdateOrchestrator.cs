@@ -552,8 +552,7 @@ public sealed class UpdateOrchestrator
 
         // Último, porque es un consenso de red (máx 5 s): solo se consulta cuando
         // lo anterior decía que estaba libre.
-        string? centre = await ProbeCentreUpdateWindowAsync(ct).ConfigureAwait(false);
-        return centre;
+        return await ProbeCentreUpdateWindowAsync(ct).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -572,8 +571,7 @@ public sealed class UpdateOrchestrator
             return "cobro por reconciliar (rc99)";
         }
 
-        string? centre = await ProbeCentreUpdateWindowAsync(ct).ConfigureAwait(false);
-        return centre;
+        return await ProbeCentreUpdateWindowAsync(ct).ConfigureAwait(false);
     }
 
     /// <summary>Autentica la petición al Centre con la llave por-device o, si no hay, con la ApiKey.</summary>
