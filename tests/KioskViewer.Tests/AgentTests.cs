@@ -30,7 +30,7 @@ public class AgentTests : IClassFixture<RelayStandIn>
         http.Start();
         var sas = http.GetContextAsync();
 
-        var exe = Path.Combine(RepoRoot, "003_KioskViewer/bin/Debug/net48/KioskViewer.exe");
+        var exe = Path.Combine(RepoRoot, "KioskViewer/bin/Debug/net48/KioskViewer.exe");
         var agent = Start("mono", $"\"{exe}\" --agent --id KV-TEST-AGNT --relay {_relay.Url} --password clave-agente --sas-token TOKEN-1 --worker-port {workerPort}");
         try
         {
