@@ -10,7 +10,7 @@ public sealed class AgentSettings
     /// <summary>
     /// Loaded files keep their own iteration count, so old keys are still derived the same way.
     /// </summary>
-    public int AuthIterations { get; set; } = 100_000;
+    public int AuthIterations { get; set; } = PasswordHasher.DefaultIterations;
     public string RelayUrl { get; set; } = "";
     public string CreatedUtc { get; set; } = "";
 
